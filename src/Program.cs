@@ -1,0 +1,156 @@
+using System;
+using System.Security.Cryptography;
+using Zavolokas.Structures;
+
+namespace Inpaint {
+  class Program {
+    static void Main(string[] args) {
+      if (args.Length == 0) return;
+      String sourcePath, maskPath, destPath;
+      string key = "<AES-KEY>";
+      //0:RES PATH 1:MASK PATH 2:DST PATH
+      sourcePath = AESDecrypt(args[0],key,"");
+      maskPath = AESDecrypt(args[1], key, "");
+      destPath = AESDecrypt(args[2], key, "");
+
+      string filename = System.IO.Path.GetFileNameWithoutExtension(sourcePath);
+      string extension = System.IO.Path.GetExtension(sourcePath);
+
+      string fileExtension = filename;
+      string resultFile;
+      int i = 0;
+
+      do
+      {
+        if (i != 0)
+          fileExtension = filename + String.Format("({0})", i);
+        resultFile = System.IO.Path.Combine(destPath, fileExtension + extension);
+        ++i;
+      } while (System.IO.File.Exists(resultFile));
+
+      var img = OpenArgbImage(sourcePath);
+      var mask = OpenArgbImage(maskPath);
+
+      if (img.Width != mask.Width || img.Height != mask.Height)
+      {
+        var oldBitmap = new System.Drawing.Bitmap(maskPath);
+        mask = oldBitmap.ToArgbImage();
+        oldBitmap.Dispose();
+      }
+
+      inpaint_fy(img, mask, resultFile);
+    }
+
+     
+
+    private static Zavolokas.Structures.ZsImage OpenArgbImage(string path) {
+      var originImage = new System.Drawing.Bitmap(path);
+      if (originImage.Width > 8000 || originImage.Height > 8000) {
+        double scale = originImage.Width > originImage.Height ? (8000d / (double)(originImage.Width)) : (8000d / (double)(originImage.Height));
+        System.Drawing.Bitmap oldBitmap = originImage;
+        originImage = Zavolokas.GdiExtensions.BitmapExtensions.CloneWithScaleTo(originImage, (int)(originImage.Width * scale), (int)(originImage.Height * scale), System.Drawing.Drawing2D.InterpolationMode.Default);
+        oldBitmap.Dispose();
+      }
+      var image = originImage.ToArgbImage();
+      originImage.Dispose();
+      return image;
+    }
+
+    private static void inpaint_fy(Zavolokas.Structures.ZsImage img, Zavolokas.Structures.ZsImage mark, string resultPath) {
+      var sw = System.Diagnostics.Stopwatch.StartNew();
+      var im = new Zavolokas.ImageProcessing.Inpainting.Inpainter();
+      var settings = new Zavolokas.ImageProcessing.Inpainting.InpaintSettings
+      {
+        MaxInpaintIterations = 12,
+        PatchDistanceCalculator = Zavolokas.ImageProcessing.Inpainting.ImagePatchDistance.Cie76
+      };
+      int progress = 0;
+      im.IterationFinished += (sender, eventArgs) => {
+        byte count = eventArgs.LevelIndex;
+        int totalCount = eventArgs.IteratorCount;
+        int newprogress = 0;
+        if (count != totalCount - 1) {
+          newprogress = 100 * (count + 1) / totalCount;
+          if (newprogress > progress)
+            progress = newprogress;
+          else {
+            ++progress;
+          }
+          Console.WriteLine(String.Format("{0}", progress));
+        }
+        else {
+          var bitmapResult = eventArgs.InpaintedLabImage.FromLabToRgb().FromRgbToBitmap();
+          string property = System.IO.Path.GetExtension(resultPath);
+          if (property == ".bmp")
+            bitmapResult.Save(resultPath, System.Drawing.Imaging.ImageFormat.Bmp);
+          else if(property == ".png")
+            bitmapResult.Save(resultPath, System.Drawing.Imaging.ImageFormat.Png);
+          else
+          {
+            bitmapResult.Save(resultPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+          }
+          Console.WriteLine("100");
+          Console.WriteLine(resultPath);
+        }
+      };
+      im.Inpaint(img, mark, settings);
+      sw.Stop();
+      var elapsed = sw.ElapsedMilliseconds;
+      Console.WriteLine(String.Format("Done in {0}ms", elapsed));
+    }
+
+    static void Test() {
+      string Text = @"C:\Users\admin\Desktop\123.jpg";
+      string Key = "<AES-KEY>";
+      string IV = "";
+      string Result = AESEncrypt(Text, Key, IV);
+      Console.WriteLine(Result);
+      string DtxtText = AESDecrypt(@"1UVethbd3ti4s5G217AZbYFavJFECJpooy7afWtAOak=", Key, IV);
+      Console.WriteLine(DtxtText);
+    }
+
+    private static string AESEncrypt(string text, string password, string iv) {
+      RijndaelManaged rm = new RijndaelManaged {
+        Mode = CipherMode.ECB,
+        Padding = PaddingMode.PKCS7,
+        KeySize = 128,
+        BlockSize = 128
+      };
+
+      byte[] keyArray = System.Text.Encoding.UTF8.GetBytes(password);
+      byte[] bKey = new byte[128 / 8];
+      int len = keyArray.Length;
+      if (len > bKey.Length) len = bKey.Length;
+      Array.Copy(keyArray, bKey, len);
+      rm.Key = bKey;
+
+      rm.IV = new byte[128 / 8];
+
+      ICryptoTransform cTransform = rm.CreateEncryptor();
+      byte[] toEncryptArray = System.Text.Encoding.UTF8.GetBytes(text);
+      return Convert.ToBase64String(cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length));
+    }
+
+    private static string AESDecrypt(string text, string password, string iv) {
+      RijndaelManaged rm = new RijndaelManaged {
+        Mode = System.Security.Cryptography.CipherMode.ECB,
+        Padding = System.Security.Cryptography.PaddingMode.PKCS7,
+        KeySize = 128,
+        BlockSize = 128
+      };
+      byte[] toDecryptArray = Convert.FromBase64String(text);
+      byte[] keyArray = System.Text.Encoding.UTF8.GetBytes(password);
+      byte[] bKey = new byte[128 / 8];
+      int len = keyArray.Length;
+      if (len > bKey.Length) len = bKey.Length;
+      Array.Copy(keyArray, bKey, len);
+      rm.Key = bKey;
+
+      rm.IV = new byte[128 / 8];
+
+      ICryptoTransform cTransform = rm.CreateDecryptor();
+      byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
+      return System.Text.Encoding.UTF8.GetString(resultArray);
+    }
+  }
+}
