@@ -34,8 +34,10 @@ namespace Inpaint {
       if (img.Width != mask.Width || img.Height != mask.Height)
       {
         var oldBitmap = new System.Drawing.Bitmap(maskPath);
-        mask = oldBitmap.ToArgbImage();
+        var maskBitmap = Zavolokas.GdiExtensions.BitmapExtensions.CloneWithScaleTo(oldBitmap, img.Width, img.Height, System.Drawing.Drawing2D.InterpolationMode.Default);
         oldBitmap.Dispose();
+        mask = maskBitmap.ToArgbImage();
+        maskBitmap.Dispose();
       }
 
       inpaint_fy(img, mask, resultFile);
@@ -89,6 +91,7 @@ namespace Inpaint {
           {
             bitmapResult.Save(resultPath, System.Drawing.Imaging.ImageFormat.Jpeg);
           }
+          bitmapResult.Dispose();
           Console.WriteLine("100");
           Console.WriteLine(resultPath);
         }

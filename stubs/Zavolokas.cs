@@ -1,11 +1,11 @@
-// Stand-in for the Zavolokas imaging libraries: only the members that src/Program.cs calls, written from those calls.
+// Stand-in for the Zavolokas imaging libraries: only the members that src/Program.cs calls.
 using System;
 using System.Drawing;
 
 namespace Zavolokas.Structures {
   public class ZsImage {
     public int Width, Height;
-    public double[] Data; // four values a pixel: alpha, then RGB (0-255) or Lab
+    public double[] Data; // per pixel: alpha, then RGB or Lab
 
     public ZsImage(int width, int height, double[] data = null) {
       Width = width; Height = height; Data = data ?? new double[width * height * 4];
@@ -84,7 +84,7 @@ namespace Zavolokas.ImageProcessing.Inpainting {
   using Zavolokas.Structures;
 
   public static class ImagePatchDistance {
-    // CIE76: the Euclidean distance of the Lab colours of the pixels at data offsets i and j
+    // CIE76: Lab distance of the pixels at offsets i and j
     public static double Cie76(double[] lab, int i, int j) {
       double l = lab[i + 1] - lab[j + 1], a = lab[i + 2] - lab[j + 2], b = lab[i + 3] - lab[j + 3];
       return Math.Sqrt(l * l + a * a + b * b);
@@ -119,7 +119,7 @@ namespace Zavolokas.ImageProcessing.Inpainting {
         for (int y = 0; y < h; y++)
           for (int x = 0; x < w; x++) {
             int p = y / s * lw + x / s;
-            marked[p] |= x < mask.Width && y < mask.Height && mask.Data[(y * mask.Width + x) * 4] > 0;
+            marked[p] |= mask.Data[(y * w + x) * 4] > 0;
             if (x % s + y % s == 0) Array.Copy(lab.Data, (y * w + x) * 4, cur.Data, p * 4, 4);
           }
         for (int p = 0; p < lw * lh; p++)

@@ -10,7 +10,7 @@ namespace Inpaint.Tests {
     readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     string Out => Path.Combine(dir, "out");
 
-    // Program is private: Main and AESEncrypt are called by reflection.
+    // Main and AESEncrypt are private
     static string Run(params string[] args) {
       var program = Assembly.Load("Inpaint").GetType("Inpaint.Program");
       Func<string, object[], object> call = (name, a) => program.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, a);
@@ -20,7 +20,7 @@ namespace Inpaint.Tests {
       return output.ToString();
     }
 
-    // A plain image with a white spot in its middle: on a transparent one, a mask.
+    // An image with a white spot in its middle; a mask when transparent
     string Save(string name, int width, int height, Color back, ImageFormat format) {
       Directory.CreateDirectory(Out);
       using (var bitmap = new Bitmap(width, height))
@@ -39,9 +39,11 @@ namespace Inpaint.Tests {
       var result = Path.Combine(Out, "photo.bmp");
       var output = Run(photo, mask, Out);
       Assert.Contains("100" + Environment.NewLine + result + Environment.NewLine + "Done in", output);
-      using (var bitmap = new Bitmap(result))
-        Assert.Equal(Color.Blue.ToArgb(), bitmap.GetPixel(32, 32).ToArgb());
-      Assert.Contains(Path.Combine(Out, "photo(1).bmp"), Run(photo, mask, Out));
+      // a mask of another size
+      Assert.Contains(Path.Combine(Out, "photo(1).bmp"), Run(photo, Save("mask48.png", 48, 48, Color.Transparent, ImageFormat.Png), Out));
+      foreach (var name in Directory.GetFiles(Out))
+        using (var bitmap = new Bitmap(name))
+          Assert.Equal(Color.Blue.ToArgb(), bitmap.GetPixel(32, 32).ToArgb());
     }
 
     [Theory]
