@@ -48,7 +48,7 @@ namespace Inpaint {
     private static Zavolokas.Structures.ZsImage OpenArgbImage(string path) {
       var originImage = new System.Drawing.Bitmap(path);
       if (originImage.Width > 8000 || originImage.Height > 8000) {
-        double scale = originImage.Width > originImage.Height ? (8000d / (double)(originImage.Width)) : (8000d / (double)(originImage.Height));
+        double scale = originImage.Width > originImage.Height ? (8000d / originImage.Width) : (8000d / originImage.Height);
         System.Drawing.Bitmap oldBitmap = originImage;
         originImage = Zavolokas.GdiExtensions.BitmapExtensions.CloneWithScaleTo(originImage, (int)(originImage.Width * scale), (int)(originImage.Height * scale), System.Drawing.Drawing2D.InterpolationMode.Default);
         oldBitmap.Dispose();
@@ -78,7 +78,7 @@ namespace Inpaint {
           else {
             ++progress;
           }
-          Console.WriteLine(String.Format("{0}", progress));
+          Console.WriteLine(progress);
         }
         else {
           var bitmapResult = eventArgs.InpaintedLabImage.FromLabToRgb().FromRgbToBitmap();
@@ -98,8 +98,7 @@ namespace Inpaint {
       };
       im.Inpaint(img, mark, settings);
       sw.Stop();
-      var elapsed = sw.ElapsedMilliseconds;
-      Console.WriteLine(String.Format("Done in {0}ms", elapsed));
+      Console.WriteLine(String.Format("Done in {0}ms", sw.ElapsedMilliseconds));
     }
 
     static void Test() {
