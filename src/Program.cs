@@ -40,7 +40,7 @@ namespace Inpaint {
         maskBitmap.Dispose();
       }
 
-      inpaint_fy(img, mask, resultFile);
+      InpaintAndSave(img, mask, resultFile);
     }
 
      
@@ -58,16 +58,16 @@ namespace Inpaint {
       return image;
     }
 
-    private static void inpaint_fy(Zavolokas.Structures.ZsImage img, Zavolokas.Structures.ZsImage mark, string resultPath) {
+    private static void InpaintAndSave(Zavolokas.Structures.ZsImage img, Zavolokas.Structures.ZsImage mask, string resultPath) {
       var sw = System.Diagnostics.Stopwatch.StartNew();
-      var im = new Zavolokas.ImageProcessing.Inpainting.Inpainter();
+      var inpainter = new Zavolokas.ImageProcessing.Inpainting.Inpainter();
       var settings = new Zavolokas.ImageProcessing.Inpainting.InpaintSettings
       {
         MaxInpaintIterations = 12,
         PatchDistanceCalculator = Zavolokas.ImageProcessing.Inpainting.ImagePatchDistance.Cie76
       };
       int progress = 0;
-      im.IterationFinished += (sender, eventArgs) => {
+      inpainter.IterationFinished += (sender, eventArgs) => {
         byte count = eventArgs.LevelIndex;
         int totalCount = eventArgs.IteratorCount;
         int newprogress = 0;
@@ -96,7 +96,7 @@ namespace Inpaint {
           Console.WriteLine(resultPath);
         }
       };
-      im.Inpaint(img, mark, settings);
+      inpainter.Inpaint(img, mask, settings);
       sw.Stop();
       Console.WriteLine(String.Format("Done in {0}ms", sw.ElapsedMilliseconds));
     }
