@@ -16,15 +16,15 @@ namespace Inpaint {
       string filename = System.IO.Path.GetFileNameWithoutExtension(sourcePath);
       string extension = System.IO.Path.GetExtension(sourcePath);
 
-      string fileExtension = filename;
+      string resultName = filename;
       string resultFile;
       int i = 0;
 
       do
       {
         if (i != 0)
-          fileExtension = filename + String.Format("({0})", i);
-        resultFile = System.IO.Path.Combine(destPath, fileExtension + extension);
+          resultName = filename + String.Format("({0})", i);
+        resultFile = System.IO.Path.Combine(destPath, resultName + extension);
         ++i;
       } while (System.IO.File.Exists(resultFile));
 
@@ -68,11 +68,11 @@ namespace Inpaint {
       };
       int progress = 0;
       inpainter.IterationFinished += (sender, eventArgs) => {
-        byte count = eventArgs.LevelIndex;
+        byte levelIndex = eventArgs.LevelIndex;
         int totalCount = eventArgs.IteratorCount;
         int newprogress = 0;
-        if (count != totalCount - 1) {
-          newprogress = 100 * (count + 1) / totalCount;
+        if (levelIndex != totalCount - 1) {
+          newprogress = 100 * (levelIndex + 1) / totalCount;
           if (newprogress > progress)
             progress = newprogress;
           else {
@@ -82,10 +82,10 @@ namespace Inpaint {
         }
         else {
           var bitmapResult = eventArgs.InpaintedLabImage.FromLabToRgb().FromRgbToBitmap();
-          string property = System.IO.Path.GetExtension(resultPath);
-          if (property == ".bmp")
+          string extension = System.IO.Path.GetExtension(resultPath);
+          if (extension == ".bmp")
             bitmapResult.Save(resultPath, System.Drawing.Imaging.ImageFormat.Bmp);
-          else if(property == ".png")
+          else if(extension == ".png")
             bitmapResult.Save(resultPath, System.Drawing.Imaging.ImageFormat.Png);
           else
           {
@@ -107,8 +107,8 @@ namespace Inpaint {
       string IV = "";
       string Result = AESEncrypt(Text, Key, IV);
       Console.WriteLine(Result);
-      string DtxtText = AESDecrypt(@"1UVethbd3ti4s5G217AZbYFavJFECJpooy7afWtAOak=", Key, IV);
-      Console.WriteLine(DtxtText);
+      string decryptedText = AESDecrypt(@"1UVethbd3ti4s5G217AZbYFavJFECJpooy7afWtAOak=", Key, IV);
+      Console.WriteLine(decryptedText);
     }
 
     private static string AESEncrypt(string text, string password, string iv) {
